@@ -310,7 +310,7 @@ namespace Funcion
                   " ";
             try
             {
-                ser.Abrir();
+                cnn = ser.Abrir();
                 cmd.Connection = cnn;
                 cmd.CommandText = sql;
                 cmd.Parameters.Clear();
