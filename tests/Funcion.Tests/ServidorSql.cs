@@ -15,7 +15,6 @@ namespace Funcion.Tests
     public class ServidorSql : IDisposable
     {
         private readonly Process proceso;
-        public readonly Funcion funcion = new Funcion();
 
         public ServidorSql()
         {
