@@ -44,7 +44,8 @@ namespace Funcion.Tests
         {
             Llenar("DETPC", "(1, 7, 3, 'CAJA1  ', 4455)");
 
-            Assert.Equal("CAJA1", funcion.DescripcionTabla_DataTable("IP", "DETPC", "CODSUCURSAL", "7", 1).Rows[0]["DESCRIPCION"]);
+            // Como primera llamada de un Funcion nuevo, sin una conexión de antes.
+            Assert.Equal("CAJA1", new Funcion().DescripcionTabla_DataTable("IP", "DETPC", "CODSUCURSAL", "7", 1).Rows[0]["DESCRIPCION"]);
             Assert.Empty(funcion.DescripcionTabla_DataTable("IP", "DETPC", "CODSUCURSAL", "8", 1).Rows);
         }
 
