@@ -405,13 +405,11 @@ namespace Funcion
                 if (dt.Rows.Count > maxRowCount)
                 {
                     DataTable clonedtable = dt.Clone();
-                    // Rows are removed from index maxRowCount-1 down to 0, so removal does not
-                    // shift the indexes still to be read. ImportRow in that same order reverses
-                    // the rows inside the chunk.
-                    for (int j = maxRowCount - 1; j >= 0; j--)
+                    // The first row is moved each time, so the chunk keeps the original order.
+                    for (int j = 0; j < maxRowCount; j++)
                     {
-                        clonedtable.ImportRow(dt.Rows[j]);
-                        dt.Rows.RemoveAt(j);
+                        clonedtable.ImportRow(dt.Rows[0]);
+                        dt.Rows.RemoveAt(0);
                     }
 
                     dataTables.Add(clonedtable.Copy());

@@ -48,6 +48,7 @@ namespace Funcion.Tests
             DataTable[] partes = funcion.SplitDataTable(tabla, 10);
 
             Assert.Equal(new[] { 10, 10, 5 }, System.Array.ConvertAll(partes, p => p.Rows.Count));
+            Assert.Equal(new object[] { 10, 19 }, new[] { partes[1].Rows[0]["N"], partes[1].Rows[9]["N"] });
             Assert.Empty(funcion.SplitDataTable(tabla.Clone(), 10));
         }
 
