@@ -15,6 +15,7 @@ namespace Funcion.Tests
     public class ServidorSql : IDisposable
     {
         private readonly Process proceso;
+        private readonly string archivo = Path.Combine(Path.GetTempPath(), "pruebas-" + Guid.NewGuid() + ".db");
 
         public ServidorSql()
         {
@@ -23,7 +24,6 @@ namespace Funcion.Tests
                 raiz = Path.GetDirectoryName(raiz.TrimEnd('/'));
             string dll = Directory.GetFiles(Path.Combine(raiz, "stubs", "SqlServer", "bin"), "SqlServer.dll", SearchOption.AllDirectories)[0];
             string puerto = new SqlConnectionStringBuilder(ConfigurationManager.ConnectionStrings["ABD"].ConnectionString).DataSource.Split(',')[1];
-            string archivo = Path.Combine(Path.GetTempPath(), "pruebas-" + Guid.NewGuid() + ".db");
             string esquema = Path.Combine(raiz, "001_Funcion", "sql", "esquema.sql");
             proceso = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {puerto} \"{archivo}\" \"{esquema}\"")
             {
@@ -37,6 +37,8 @@ namespace Funcion.Tests
         public void Dispose()
         {
             proceso.Kill();
+            proceso.WaitForExit();
+            File.Delete(archivo);
         }
     }
 
