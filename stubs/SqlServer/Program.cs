@@ -163,13 +163,18 @@ namespace SqlServer
                 object valor = DBNull.Value;
                 if (plp)
                 {
-                    var texto = new MemoryStream();
                     bool nulo = BitConverter.ToUInt64(d, p) == ulong.MaxValue;
-                    for (p += 8; !nulo && BitConverter.ToInt32(d, p) != 0; p += 4 + BitConverter.ToInt32(d, p))
-                        texto.Write(d, p + 4, BitConverter.ToInt32(d, p));
-                    p += nulo ? 0 : 4;
+                    p += 8;
                     if (!nulo)
+                    {
+                        // Trozos con su largo, hasta uno de largo 0.
+                        var texto = new MemoryStream();
+                        int trozo;
+                        for (; (trozo = BitConverter.ToInt32(d, p)) != 0; p += 4 + trozo)
+                            texto.Write(d, p + 4, trozo);
+                        p += 4;
                         valor = Encoding.Unicode.GetString(texto.ToArray());
+                    }
                 }
                 else
                 {
