@@ -350,10 +350,11 @@ namespace Funcion
                       Conversions.ToString(Codigo_De_Sistemas) + " ";
                 cmd.Connection = cnn;
                 cmd.CommandText = sql;
-                dr = cmd.ExecuteReader();
+                dr = cmd.ExecuteReader(CommandBehavior.CloseConnection);
             }
             catch (Exception ex)
             {
+                ser.Cerrar(ref cnn);
                 // Rethrows with the full text of the original exception as the message.
                 throw new Exception(ex.ToString());
             }
@@ -451,6 +452,10 @@ namespace Funcion
             {
                 Interaction.MsgBox(ex.ToString(), MsgBoxStyle.OkOnly);
             }
+            finally
+            {
+                ser.Cerrar(ref cnn);
+            }
 
             return a;
         }
@@ -464,6 +469,7 @@ namespace Funcion
             sql = "SELECT RTRIM(DESTIPOTRANSACCION) AS Nombre, CODTIPOTRANSACCION AS Codigo FROM TIPOTRANSACCION ORDER BY CODIGO";
             da = new SqlDataAdapter(sql, cnn);
             da.Fill(tbl);
+            ser.Cerrar(ref cnn);
             return tbl;
         }
 
@@ -686,6 +692,7 @@ namespace Funcion
             sql = "select rtrim(DESMOTIVOEMISION) as Nombre, CODMOTIVOEMISION as Codigo from MOTIVOEMISION WHERE CODTIPOMOTIVO = 7 ORDER BY CODIGO";
             da = new SqlDataAdapter(sql, cnn);
             da.Fill(tbl);
+            ser.Cerrar(ref cnn);
             return tbl;
         }
     }

@@ -64,6 +64,10 @@ namespace Funcion.Tests
                 Assert.Equal(new DateTime(2024, 5, 1, 10, 30, 0), dr["HORA"]);
                 Assert.Equal(new DateTime(2024, 5, 1, 10, 30, 0), dr["FECHAACTUALIZACION"]);
             }
+
+            // Cerrar el lector cierra su conexión: más llamadas que conexiones en el grupo de App.config.
+            for (int i = 0; i < 3; i++)
+                funcion.FechaSistema(4, 1).Close();
         }
 
         private static string[] Nombres(object tabla)
@@ -81,6 +85,12 @@ namespace Funcion.Tests
             Assert.Equal(new[] { "NO ASIGNADO", "CEDULA", "RUC" }, Nombres(funcion.TipoIdentificacion().Tables[0]));
             Assert.Equal(new[] { "COMPRA", "VENTA" }, Nombres(funcion.TipoTransaccion()));
             Assert.Equal(new[] { "DESCUENTO", "DEVOLUCION" }, Nombres(funcion.MotivoEmision()));
+            // Cada llamada cierra su conexión: más llamadas que conexiones en el grupo de App.config.
+            for (int i = 0; i < 3; i++)
+            {
+                funcion.TipoTransaccion();
+                funcion.MotivoEmision();
+            }
         }
 
         [Fact]
@@ -89,6 +99,9 @@ namespace Funcion.Tests
             funcion.ExecuteNonQuery("DELETE FROM TIPOTRANSACCION");
 
             Assert.Equal(2, funcion.GrillaControlInsertar("INSERT INTO TIPOTRANSACCION VALUES (5, 'A'), (6, 'B')"));
+            // Cada llamada cierra su conexión; si no, el grupo de dos conexiones de App.config se agota.
+            Assert.Equal(2, funcion.GrillaControlInsertar("UPDATE TIPOTRANSACCION SET DESTIPOTRANSACCION = 'C'"));
+            Assert.Equal("2", funcion.ExecuteScalar("SELECT COUNT(*) FROM TIPOTRANSACCION WHERE DESTIPOTRANSACCION = 'C'"));
         }
 
         private void Comprobantes()
