@@ -272,7 +272,7 @@ namespace Funcion
         }
 
         /// <summary>
-        /// Errors are swallowed, so the caller never learns whether the statement ran.
+        /// Errors reach the caller once the connection is closed.
         /// </summary>
         public void ExecuteNonQuery(string _consulta)
         {
@@ -287,6 +287,7 @@ namespace Funcion
             }
             catch (Exception es)
             {
+                throw;
             }
             finally
             {

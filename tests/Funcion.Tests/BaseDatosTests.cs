@@ -31,6 +31,7 @@ namespace Funcion.Tests
 
             Assert.Equal("D-001", funcion.ExecuteScalar("SELECT NUMDEVOLUCION FROM DEVOLUCION WHERE CODDEVOLUCION = 1"));
             Assert.Equal("", funcion.ExecuteScalar("SELECT X FROM NO_EXISTE"));
+            Assert.Throws<SqlException>(() => funcion.ExecuteNonQuery("INSERT INTO NO_EXISTE VALUES (1)"));
         }
 
         [Fact]
