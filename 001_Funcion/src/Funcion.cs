@@ -515,6 +515,7 @@ namespace Funcion
 
             var stream = new MemoryStream();
             bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Jpeg);
+            bitmap.Dispose();
             var qrByte = stream.ToArray();
 
             return qrByte;
@@ -533,7 +534,8 @@ namespace Funcion
             br.Options = encod;
             br.Format = ZXing.BarcodeFormat.QR_CODE;
             var ms = new MemoryStream();
-            br.Write(enlace).Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+            using (var bitmap = br.Write(enlace))
+                bitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
 
             var imageArray = ms.ToArray();
             return imageArray;
