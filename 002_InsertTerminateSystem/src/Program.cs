@@ -47,8 +47,10 @@ namespace Insert___Terminate_System
                 using (Process process = Process.Start(psi))
                 {
                     // Leer la salida y errores
+                    // Los errores se leen a la vez, para que ninguna de las dos tuberías se llene.
+                    var lecturaErrores = process.StandardError.ReadToEndAsync();
                     string output = process.StandardOutput.ReadToEnd();
-                    string errors = process.StandardError.ReadToEnd();
+                    string errors = lecturaErrores.Result;
 
                     // Esperar a que el proceso termine
                     process.WaitForExit();
