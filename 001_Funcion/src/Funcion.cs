@@ -92,7 +92,7 @@ namespace Funcion
             {
                 // On a read failure this returns the string "0", not a date. Callers need to check
                 // for it.
-                return Conversions.ToString(0);
+                return "0";
             }
             finally
             {
@@ -285,10 +285,6 @@ namespace Funcion
             {
                 cmd.ExecuteNonQuery();
             }
-            catch (Exception es)
-            {
-                throw;
-            }
             finally
             {
                 ser.Cerrar(ref cnn);
@@ -370,7 +366,6 @@ namespace Funcion
         public DataSet TipoIdentificacion()
         {
             DataTable tbl = new DataTable("Table");
-            cnn = new SqlConnection();
             cnn = ser.Abrir();
             sql = "";
             sql = "select rtrim(DESCRIPCION) as Nombre, CODIDENTIFICACION as Codigo from TIPOIDENTIFICACION  ORDER BY CODIGO";
@@ -399,7 +394,7 @@ namespace Funcion
         public DataTable[] SplitDataTable(DataTable dt, int maxRowCount)
         {
             List<DataTable> dataTables = new List<DataTable>();
-            int max = checked((int)Math.Floor((double)dt.Rows.Count / (double)maxRowCount));
+            int max = dt.Rows.Count / maxRowCount;
             // The loop runs Count/max + 1 times, so the last pass picks up the remainder. With 25
             // rows and 10 per chunk, the chunks are 10, 10 and 5.
             for (int i = 0; i <= max; i++)
@@ -446,8 +441,7 @@ namespace Funcion
                 sql = consulta;
                 cmd.Connection = cnn;
                 cmd.CommandText = sql;
-                int x = cmd.ExecuteNonQuery();
-                a = x;
+                a = cmd.ExecuteNonQuery();
             }
             catch (Exception ex)
             {
@@ -464,7 +458,6 @@ namespace Funcion
         public object TipoTransaccion()
         {
             DataTable tbl = new DataTable("Table");
-            cnn = new SqlConnection();
             cnn = ser.Abrir();
             sql = "";
             sql = "SELECT RTRIM(DESTIPOTRANSACCION) AS Nombre, CODTIPOTRANSACCION AS Codigo FROM TIPOTRANSACCION ORDER BY CODIGO";
@@ -480,8 +473,7 @@ namespace Funcion
             {
                 // ISNULL maps a NULL flag to false. A missing comprobante also gives "", and the
                 // conversion throws, which ends in false.
-                bool res = Conversions.ToBoolean(ExecuteScalar("SELECT ISNULL(ELECTRONICO,0) FROM TIPOCOMPROBANTE WHERE CODCOMPROBANTE = " + Conversions.ToString(codcomprobante) + " "));
-                return res;
+                return Conversions.ToBoolean(ExecuteScalar("SELECT ISNULL(ELECTRONICO,0) FROM TIPOCOMPROBANTE WHERE CODCOMPROBANTE = " + Conversions.ToString(codcomprobante) + " "));
             }
             catch (Exception ex)
             {
@@ -516,9 +508,8 @@ namespace Funcion
             var stream = new MemoryStream();
             bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Jpeg);
             bitmap.Dispose();
-            var qrByte = stream.ToArray();
 
-            return qrByte;
+            return stream.ToArray();
         }
 
         /// <summary>
@@ -537,8 +528,7 @@ namespace Funcion
             using (var bitmap = br.Write(enlace))
                 bitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
 
-            var imageArray = ms.ToArray();
-            return imageArray;
+            return ms.ToArray();
         }
 
         /// <summary>
@@ -570,9 +560,8 @@ namespace Funcion
         {
             try
             {
-                string numdevolucion = EjecutarEscalar("SELECT NUMDEVOLUCION FROM DEVOLUCION WHERE CODDEVOLUCION = @CODDEVOLUCION ",
+                return EjecutarEscalar("SELECT NUMDEVOLUCION FROM DEVOLUCION WHERE CODDEVOLUCION = @CODDEVOLUCION ",
                     new SqlParameter("@CODDEVOLUCION", coddevolucion ?? ""));
-                return numdevolucion;
             }
             catch (Exception ex)
             {
@@ -586,10 +575,9 @@ namespace Funcion
             {
                 // Always yields one row with 1 or 0, so ToBoolean never sees "".
                 string sql = "IF EXISTS (SELECT 1 \r\n" + "          FROM VISTA_PENDIENTES_DE_RESPUESTA \r\n" + "          WHERE TIPOMOVIMIENTO = @TIPO and CODIGO = @CODIGO) \r\n" + "   SELECT 1 AS RESULTADO \r\n" + "ELSE \r\n" + "   SELECT 0 AS RESULTADO";
-                bool resultado = Conversions.ToBoolean(EjecutarEscalar(sql,
+                return Conversions.ToBoolean(EjecutarEscalar(sql,
                     new SqlParameter("@TIPO", tipo ?? ""),
                     new SqlParameter("@CODIGO", codigo ?? "")));
-                return resultado;
             }
             catch (Exception ex)
             {
@@ -603,7 +591,7 @@ namespace Funcion
         public bool esElectronico(int codcomprobante)
         {
             bool resultado = Conversions.ToBoolean(ExecuteScalar("SELECT ISNULL(ELECTRONICO,0) FROM TIPOCOMPROBANTE WHERE CODCOMPROBANTE = " + Conversions.ToString(codcomprobante)));
-            if (resultado == Conversions.ToBoolean("1"))
+            if (resultado)
                 return true;
             else
             {
@@ -629,8 +617,7 @@ namespace Funcion
             sql += "                    GROUP BY TP.ELECTRONICO, TP.VENTAS) " + "\r\n";
             sql += "SELECT CASE WHEN ISNULL(@ELECTRONICO,0) = 1 AND ISNULL(@ESVENTA,0) = 1 THEN " + "\r\n";
             sql += "@CODELECTRONICO ELSE @CODCOMPROBANTE END AS COMPROBANTE ";
-            int codigo = Conversions.ToInteger(ExecuteScalar(sql));
-            return codigo;
+            return Conversions.ToInteger(ExecuteScalar(sql));
         }
 
         public long recuperarTimbrado(string codSucursal, string codComprobante, string ipMaq, string codigo_empresa)
@@ -682,14 +669,12 @@ namespace Funcion
             sql += "                    GROUP BY TP.ELECTRONICO, TP.REMISION) " + "\r\n";
             sql += "SELECT CASE WHEN ISNULL(@ELECTRONICO,0) = 1 AND ISNULL(@ESREMISION,0) = 1 THEN " + "\r\n";
             sql += "@CODELECTRONICO ELSE @CODCOMPROBANTE END AS COMPROBANTE ";
-            string codigo = EjecutarEscalar(sql, new SqlParameter("@VALOR", codcomprobante1 ?? ""));
-            return codigo;
+            return EjecutarEscalar(sql, new SqlParameter("@VALOR", codcomprobante1 ?? ""));
         }
 
         public object MotivoEmision()
         {
             DataTable tbl = new DataTable("Table");
-            cnn = new SqlConnection();
             cnn = ser.Abrir();
             sql = "";
             sql = "select rtrim(DESMOTIVOEMISION) as Nombre, CODMOTIVOEMISION as Codigo from MOTIVOEMISION WHERE CODTIPOMOTIVO = 7 ORDER BY CODIGO";

@@ -22,7 +22,7 @@ namespace Insert___Terminate_System
             sql = "DECLARE @CODIGO NUMERIC(18,0);" +
                   "SET @CODIGO = (SELECT ISNULL(MAX(CODHISTORIAL), 0) + 1 FROM HISTORIALTCLOUD);" +                  
                   "INSERT INTO HISTORIALTCLOUD VALUES (@CODIGO,DB_NAME()+ '_' + CONVERT(VARCHAR(20), GETDATE(), 120), GETDATE(),1);";
-            string result = funcion.ExecuteScalar(sql);
+            funcion.ExecuteScalar(sql);
 
             // The relative path is resolved against the working directory, so the tool must start
             // in the folder holding the script.
