@@ -59,7 +59,7 @@ namespace Funcion
 
                 return false;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Errors are swallowed, so callers cannot tell a failed script from a declined
                 // one.
@@ -88,7 +88,7 @@ namespace Funcion
                 dr.Read();
                 return Conversions.ToString(dr["valor"]);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // On a read failure this returns the string "0", not a date. Callers need to check
                 // for it.
@@ -236,7 +236,7 @@ namespace Funcion
             {
                 return Conversions.ToString(cmd.ExecuteScalar());
             }
-            catch (Exception es)
+            catch (Exception)
             {
                 return "";
             }
@@ -261,7 +261,7 @@ namespace Funcion
             {
                 return Conversions.ToString(cmd.ExecuteScalar());
             }
-            catch (Exception es)
+            catch (Exception)
             {
                 return "";
             }
@@ -316,7 +316,7 @@ namespace Funcion
                 da = new SqlDataAdapter(cmd);
                 da.Fill(tabla);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             finally
@@ -475,7 +475,7 @@ namespace Funcion
                 // conversion throws, which ends in false.
                 return Conversions.ToBoolean(ExecuteScalar("SELECT ISNULL(ELECTRONICO,0) FROM TIPOCOMPROBANTE WHERE CODCOMPROBANTE = " + Conversions.ToString(codcomprobante) + " "));
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -550,7 +550,7 @@ namespace Funcion
                     return true;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -563,7 +563,7 @@ namespace Funcion
                 return EjecutarEscalar("SELECT NUMDEVOLUCION FROM DEVOLUCION WHERE CODDEVOLUCION = @CODDEVOLUCION ",
                     new SqlParameter("@CODDEVOLUCION", coddevolucion ?? ""));
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return "";
             }
@@ -579,7 +579,7 @@ namespace Funcion
                     new SqlParameter("@TIPO", tipo ?? ""),
                     new SqlParameter("@CODIGO", codigo ?? "")));
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -639,7 +639,7 @@ namespace Funcion
                 dr.Read();
                 return Conversions.ToLong(dr["TIMBRADO"]);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Returns 0 when there is no matching row or NROTIMBRADO is NULL.
                 return 0;
