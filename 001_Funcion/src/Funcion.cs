@@ -28,13 +28,13 @@ namespace Funcion
                 string path = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
                 path = path + "\\SCRIPT.SQL";
                 sql = "";
-                if (File.Exists(path) == true)
+                if (File.Exists(path))
                 {
                     txt.LoadFile(path, RichTextBoxStreamType.PlainText);
                     sql = txt.Text;
-                    if (sql.Equals("") == false)
+                    if (sql != "")
                     {
-                        if (Microsoft.VisualBasic.Interaction.MsgBox("¿Desea ejecutar este SCRIPT?\n" + sql, Microsoft.VisualBasic.MsgBoxStyle.YesNo | Microsoft.VisualBasic.MsgBoxStyle.Question, "Función") == Microsoft.VisualBasic.MsgBoxResult.Yes)
+                        if (Interaction.MsgBox("¿Desea ejecutar este SCRIPT?\n" + sql, MsgBoxStyle.YesNo | MsgBoxStyle.Question, "Función") == MsgBoxResult.Yes)
                         {
                             // The connection from Abrir() above is passed by ref so it can be
                             // opened again before the script runs.
@@ -177,12 +177,12 @@ namespace Funcion
         /// </summary>
         public string Ponerpuntos(string _cifra)
         {
-            string Ponerpuntos = null;
-            if (Operators.CompareString(_cifra, null, false) != 0)
+            string resultado = null;
+            if (!string.IsNullOrEmpty(_cifra))
             {
                 if (_cifra.Length < 4)
                 {
-                    Ponerpuntos = _cifra;
+                    resultado = _cifra;
                 }
                 else
                 {
@@ -197,8 +197,7 @@ namespace Funcion
                             // If a space or '-' would come right before the new dot, the partly
                             // dotted string is returned at once. This keeps "-123" from becoming
                             // "-.123".
-                            if (Operators.CompareString(_cifra.Substring(i - 2, 1), " ", false) == 0
-                                || Operators.CompareString(_cifra.Substring(i - 2, 1), "-", false) == 0)
+                            if (_cifra[i - 2] == ' ' || _cifra[i - 2] == '-')
                             {
                                 return _cifra;
                             }
@@ -214,11 +213,11 @@ namespace Funcion
                         }
                     }
 
-                    Ponerpuntos = _cifra;
+                    resultado = _cifra;
                 }
             }
 
-            return Ponerpuntos;
+            return resultado;
         }
 
         /// <summary>
@@ -430,7 +429,7 @@ namespace Funcion
         /// </summary>
         public int GrillaControlInsertar(string consulta)
         {
-            int a = 0;
+            int filas = 0;
             try
             {
                 dt.Rows.Clear();
@@ -441,7 +440,7 @@ namespace Funcion
                 sql = consulta;
                 cmd.Connection = cnn;
                 cmd.CommandText = sql;
-                a = cmd.ExecuteNonQuery();
+                filas = cmd.ExecuteNonQuery();
             }
             catch (Exception ex)
             {
@@ -452,7 +451,7 @@ namespace Funcion
                 ser.Cerrar(ref cnn);
             }
 
-            return a;
+            return filas;
         }
 
         public object TipoTransaccion()
@@ -541,7 +540,7 @@ namespace Funcion
             {
                 string devolucion = EjecutarEscalar("SELECT COUNT(*) FROM VISTA_PENDIENTES_DE_RESPUESTA WHERE  NOT EXISTS (SELECT 1 FROM VISTA_PENDIENTES_DE_RESPUESTA WHERE NUMERO = @NUMERO)",
                     new SqlParameter("@NUMERO", numerodevolucion ?? ""));
-                if (Operators.CompareString(devolucion, "0", false) == 0)
+                if (devolucion == "0")
                 {
                     return false;
                 }

@@ -15,7 +15,7 @@ namespace Funcion
         /// </summary>
         public string AppPath(bool backSlash = false)
         {
-            string path = Path.GetDirectoryName(System.Reflection.Assembly.GetCallingAssembly().Location);
+            string path = Path.GetDirectoryName(Assembly.GetCallingAssembly().Location);
             if (backSlash)
                 path += @"\";
             return path;
@@ -27,7 +27,7 @@ namespace Funcion
         /// </summary>
         public string AppExeName(bool fullPath = false)
         {
-            string path = System.Reflection.Assembly.GetCallingAssembly().Location;
+            string path = Assembly.GetCallingAssembly().Location;
             FileInfo fileInfo = new FileInfo(path);
             if (fullPath)
                 path = fileInfo.FullName;
@@ -44,7 +44,7 @@ namespace Funcion
         /// </summary>
         public string DLLPath(bool backSlash = false)
         {
-            string path = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+            string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             if (backSlash)
                 path += @"\";
             return path;
@@ -52,7 +52,7 @@ namespace Funcion
 
         public string DLLName(bool fullPath = false)
         {
-            string path = System.Reflection.Assembly.GetExecutingAssembly().Location;
+            string path = Assembly.GetExecutingAssembly().Location;
             FileInfo fileInfo = new FileInfo(path);
             if (fullPath)
                 path = fileInfo.FullName;
